@@ -71,7 +71,7 @@ namespace SulfurTogetherScaler
             FactorSync.Stop();
             // The channel is closed before patches are removed, so no more messages are handled
             // once patches are gone.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(Guid);
         }
     }
 }

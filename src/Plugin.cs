@@ -63,7 +63,7 @@ namespace SulfurTogetherScaler
         void Update()
         {
             // Unscaled time keeps polling running while the game's time scale is paused or slowed.
-            FactorSync.Tick(UnityEngine.Time.unscaledDeltaTime);
+            FactorSync.Tick(Time.unscaledDeltaTime);
         }
 
         void OnDestroy()

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Reflection.Emit;
 using HarmonyLib;
 using LevelGeneration;
 using PerfectRandom.Sulfur.Core;
@@ -114,11 +115,11 @@ namespace SulfurTogetherScaler
                 yield return ci;
                 // The call is emitted right after each packBudget load, replacing the loaded int
                 // on the stack with the scaled one.
-                if (ci.opcode == System.Reflection.Emit.OpCodes.Ldfld
+                if (ci.opcode == OpCodes.Ldfld
                     && ci.operand is FieldInfo f && f == PackBudgetField)
                 {
                     replaced++;
-                    yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Call, ScaleMethod);
+                    yield return new CodeInstruction(OpCodes.Call, ScaleMethod);
                 }
             }
             _replacements = replaced;

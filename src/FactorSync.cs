@@ -44,7 +44,7 @@ namespace SulfurTogetherScaler
         /// <summary>
         /// Decremented once per poll in Tick, so 120 polls at 0.5 s give about 60 s of requests.
         /// </summary>
-        const int RequestTicks = 120; // poll for 60 s at one request per 0.5 s
+        const int RequestTicks = 120;
         static bool _requestSentOk;
         static State _hostState;
         static State _clientState;
